@@ -26,8 +26,8 @@ internal interface IInputInjector
     void MoveTo(int x, int y);
     void Button(byte button, bool down);
     void Wheel(short dx, short dy);
-    /// <summary>The two flags are bits 0 and 1 of the wire's flag byte.</summary>
-    void Key(ushort vk, ushort scan, bool flag0, bool flag1);
+    /// <summary>Bit 0 of the wire's flag byte marks an extended key, bit 1 a release.</summary>
+    void Key(ushort vk, ushort scan, bool extended, bool up);
     void TypeText(string text);
     /// <summary>Lets go of every key and button still held down.</summary>
     void ReleaseAll();

@@ -45,6 +45,10 @@ internal sealed class Discovery : IDisposable
 
     private readonly Dictionary<string, Peer> _peers = new();
     private UdpClient? _udp;
+
+    /// <summary>When set (--broadcast), discovery and wake-on-LAN send to this one address instead
+    /// of every broadcast address.</summary>
+    public static IPAddress? BroadcastOverride { get; set; }
     private volatile bool _stop;
 
     public Discovery(string role, string name, int tcpPort, string sharedKey)
@@ -200,6 +204,11 @@ internal sealed class Discovery : IDisposable
     // across multi-homed/VPN hosts.
     private static IEnumerable<IPEndPoint> BroadcastTargets()
     {
+        if (BroadcastOverride is { } only)
+        {
+            yield return new IPEndPoint(only, DiscoveryPort);
+            yield break;
+        }
         // The limited broadcast is always sent, even when interface enumeration yields nothing.
         yield return new IPEndPoint(IPAddress.Broadcast, DiscoveryPort);
         foreach (var nic in SafeNics())

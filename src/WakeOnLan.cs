@@ -52,6 +52,7 @@ internal static class WakeOnLan
     /// <summary>255.255.255.255 plus each up IPv4 interface's directed broadcast (ip | ~mask).</summary>
     private static List<IPAddress> BroadcastTargets()
     {
+        if (Discovery.BroadcastOverride is { } only) return new List<IPAddress> { only };
         // Added first, so the list is never empty even if interface enumeration throws.
         var list = new List<IPAddress> { IPAddress.Broadcast };
         try
