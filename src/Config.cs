@@ -7,10 +7,12 @@ internal sealed class Config
 {
     /// <summary>The server's TCP port when --server names none.</summary>
     public const int DefaultPort = 24900;
+    /// <summary>The control panel's port on 127.0.0.1 when --panel-port names none.</summary>
+    public const int DefaultPanelPort = 24910;
 
     public const string Usage =
         "usage: client [--server HOST[:PORT]] [--key KEY] [--name NAME] [--dry-run] [--eager-files-mb N] " +
-        "[--max-files-mb N] [--broadcast ADDR] [--selftest]";
+        "[--max-files-mb N] [--broadcast ADDR] [--panel-port N] [--selftest]";
 
     /// <summary>Fixed server, or null to find one by discovery.</summary>
     public string? ServerAddress { get; private set; }
@@ -22,11 +24,14 @@ internal sealed class Config
     public int MaxFilesMb { get; private set; } = 1024;
     /// <summary>The one address discovery and wake-on-LAN send to, in place of every broadcast.</summary>
     public IPAddress? Broadcast { get; private set; }
+    public int PanelPort { get; private set; } = DefaultPanelPort;
     public bool SelfTest { get; private set; }
+    /// <summary>The command line this was parsed from (start at login repeats it).</summary>
+    public string[] Args { get; private set; } = Array.Empty<string>();
 
     public static Config Parse(string[] args)
     {
-        var c = new Config();
+        var c = new Config { Args = args };
         for (int i = 0; i < args.Length; i++)
         {
             string Value() => i + 1 < args.Length ? args[++i] : throw new ConfigException($"{args[i]} needs a value");
@@ -47,6 +52,7 @@ internal sealed class Config
                     string b = Value();
                     c.Broadcast = IPAddress.TryParse(b, out var ip) ? ip : throw new ConfigException($"--broadcast takes an IP address, not '{b}'");
                     break;
+                case "--panel-port": c.PanelPort = Number(); break;
                 case "--selftest": c.SelfTest = true; break;
                 default: throw new ConfigException($"unknown option '{args[i]}'");
             }

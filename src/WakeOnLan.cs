@@ -103,6 +103,22 @@ internal static class WakeOnLan
         return mac;
     }
 
+    /// <summary>The MAC that the neighbour table (lines of IP, type, flags, MAC, as in
+    /// /proc/net/arp) holds for an IP, or null.</summary>
+    public static byte[] NeighbourMac(string ip, string table)
+    {
+        try
+        {
+            foreach (var line in File.ReadLines(table).Skip(1))
+            {
+                var col = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (col.Length >= 4 && col[0] == ip) return TryParseMac(col[3]);
+            }
+        }
+        catch { /* no table: nothing known */ }
+        return null;
+    }
+
     /// <summary>
     /// Upper-case colon form, so one MAC typed in different formats is stored the same.
     /// </summary>
