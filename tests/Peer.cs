@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -48,19 +49,49 @@ internal sealed class Peer : IDisposable
     public void Dispose() => _listener.Stop();
 }
 
-/// <summary>The client as the program starts it, on a thread of its own.</summary>
+/// <summary>The client as the program starts it, on a thread of its own, with its own panel port,
+/// neighbour table and XDG folders.</summary>
 internal sealed class RunningClient : IDisposable
 {
     public readonly ConsoleDesktop Desk;
+    public readonly string Home = Directory.CreateTempSubdirectory().FullName;
+    public readonly string Neighbours;
+    public readonly HttpClient Panel;
     private readonly CancellationTokenSource _cts = new();
     private readonly Thread _thread;
 
     public RunningClient(params string[] args)
     {
-        var cfg = Config.Parse(args.Concat(new[] { "--broadcast", "127.255.255.255" }).ToArray());
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        int panelPort = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        Panel = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{panelPort}/") };
+        Neighbours = Path.Combine(Home, "arp");
+        File.WriteAllText(Neighbours, "IP address HW type Flags HW address Mask Device\n");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
+        var cfg = Config.Parse(args.Concat(new[] { "--broadcast", "127.255.255.255", "--panel-port", panelPort.ToString() }).ToArray());
         Desk = new ConsoleDesktop(cfg.MaxFilesMb * 1024L * 1024L, TextReader.Null);
-        _thread = new Thread(() => Program.RunClient(cfg, Desk, _cts)) { IsBackground = true };
+        _thread = new Thread(() => Program.RunClient(cfg, Desk, _cts, Neighbours)) { IsBackground = true };
         _thread.Start();
+    }
+
+    public bool Stopped => _thread.Join(10000);
+
+    /// <summary>The panel's status; the first call waits for the panel to be up.</summary>
+    public JsonElement Status()
+    {
+        string? json = null;
+        Until(() => { try { json = Panel.GetStringAsync("status").Result; return true; } catch { return false; } }, "the panel");
+        return JsonDocument.Parse(json!).RootElement;
+    }
+
+    public void Post(string action)
+    {
+        Status();
+        var res = Panel.PostAsync(action, null).Result;
+        Assert.Equal(HttpStatusCode.NoContent, res.StatusCode);
     }
 
     public void Dispose()
