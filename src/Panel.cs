@@ -83,7 +83,8 @@ internal sealed class PanelServer : IDisposable
             catch (Exception ex)
             {
                 Log.Warn("Panel request failed: " + ex.Message);
-                ctx.Response.StatusCode = 400;
+                // The response may be closed already (the listener answers some bad requests itself).
+                try { ctx.Response.StatusCode = 400; } catch { /* ignore */ }
             }
             finally { try { ctx.Response.Close(); } catch { /* ignore */ } }
         }

@@ -59,7 +59,8 @@ internal static class Program
             },
             OnConnect = app.SetTarget,
             OnReconnect = app.ForceReconnect,
-            OnQuit = cts.Cancel,
+            // A moment later, so the panel's answer goes out before the program stops.
+            OnQuit = () => cts.CancelAfter(200),
             OnToggleStartup = on => Startup.Set(on, cfg.Args),
             OnWake = () =>
             {
