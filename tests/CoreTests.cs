@@ -45,7 +45,7 @@ public class CoreTests
     [Fact]
     public void ServerEndpointDefaultsThePort()
     {
-        Assert.Equal(("10.1.2.3", Config.DefaultPort), Config.Parse(new[] { "--server", "10.1.2.3" }).ServerEndpoint());
+        Assert.Equal(("desk", Config.DefaultPort), Config.Parse(new[] { "--server", "desk" }).ServerEndpoint());
         Assert.Equal(("srv", 7000), Config.Parse(new[] { "--server", "srv:7000" }).ServerEndpoint());
     }
 
