@@ -90,13 +90,16 @@ internal sealed class FrameSender : IDisposable
                 if (sentAny) continue;
 
                 // Nothing ready: wait for the next item on any channel.
-                var pwait = _priority.Reader.WaitToReadAsync().AsTask();
-                var bwait = _bulk.Reader.WaitToReadAsync().AsTask();
-                var fwait = _files.Reader.WaitToReadAsync().AsTask();
-                // The wait tasks that did not fire are left behind, and the next pass creates
-                // fresh ones.
+                using var idle = new CancellationTokenSource();
+                var pwait = _priority.Reader.WaitToReadAsync(idle.Token).AsTask();
+                var bwait = _bulk.Reader.WaitToReadAsync(idle.Token).AsTask();
+                var fwait = _files.Reader.WaitToReadAsync(idle.Token).AsTask();
+                // The wait tasks that did not fire are cancelled, so no waiter stays queued on a
+                // channel, and the next pass creates fresh ones.
                 await Task.WhenAny(pwait, bwait, fwait).ConfigureAwait(false);
-                // Go round again unless all three channels have completed (every wait returned false).
+                idle.Cancel();
+                // Go round again unless all three channels have completed (every wait returned false);
+                // a cancelled wait counts as not completed.
                 if (!pwait.IsCompletedSuccessfully || pwait.Result ||
                     !bwait.IsCompletedSuccessfully || bwait.Result ||
                     !fwait.IsCompletedSuccessfully || fwait.Result)

@@ -177,6 +177,30 @@ public class ClientJobsTests
         Assert.NotNull(again);
     }
 
+    /// <summary>A wire that keeps nothing and counts the frames flushed to it.</summary>
+    private sealed class Wire : MemoryStream
+    {
+        public readonly SemaphoreSlim Sent = new(0);
+        public override void Flush() { SetLength(0); Sent.Release(); }
+    }
+
+    [Fact]
+    public void AnIdleSenderLeavesNoWaitersBehind()
+    {
+        var wire = new Wire();
+        using var sender = new FrameSender(new Conn(null!, wire));
+        long before = 0;
+        // Each frame sent alone leaves the sender idle, waiting on its three lanes again.
+        for (int i = 0; i < 40000; i++)
+        {
+            if (i == 1000) before = GC.GetTotalMemory(true);
+            sender.SendPriority(Msgs.Pong);
+            wire.Sent.Wait();
+        }
+        long grown = GC.GetTotalMemory(true) - before;
+        Assert.True(grown < 2_000_000, $"the heap grew by {grown} bytes");
+    }
+
     [Fact]
     public void AServerFailingItsProofIsDroppedBeforeAnyInput()
     {
