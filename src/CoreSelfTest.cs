@@ -347,7 +347,7 @@ internal static class CoreSelfTest
             var small = Msgs.KeyChar("@");
             // Only the first byte comes before the text; everything after it decodes as the UTF-8
             // string, so there is no length prefix.
-            bool a = small[0] == 33 && Encoding.UTF8.GetString(small, 1, small.Length - 1) == "@";
+            bool a = small[0] == (byte)MsgType.KeyChar && Encoding.UTF8.GetString(small, 1, small.Length - 1) == "@";
             // "€ß" is 5 UTF-8 bytes (3 + 2) for 2 characters.
             var big = Msgs.KeyChar("€ß");
             bool b = Encoding.UTF8.GetString(big, 1, big.Length - 1) == "€ß";

@@ -73,10 +73,10 @@ internal sealed class FrameSender : IDisposable
                 // Every queued priority frame goes out before any bulk or file frame.
                 while (_priority.Reader.TryRead(out var pf))
                 {
-                    // Coalesce back-to-back frames of kind 16: while the next queued frame is of
-                    // the same kind, only the newer one is sent.
-                    while (pf[0] == 16 && _priority.Reader.TryPeek(out var nxt) &&
-                           nxt[0] == 16 && _priority.Reader.TryRead(out var nf))
+                    // Coalesce back-to-back mouse moves: while the next queued frame is also a
+                    // move, only the newer one is sent.
+                    while (pf[0] == (byte)MsgType.MouseMove && _priority.Reader.TryPeek(out var nxt) &&
+                           nxt[0] == (byte)MsgType.MouseMove && _priority.Reader.TryRead(out var nf))
                         pf = nf;
                     _conn.Send(pf);
                     sentAny = true;
