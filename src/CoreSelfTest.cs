@@ -171,15 +171,15 @@ internal static class CoreSelfTest
                 // b.bin. The declared sizes 6 and 4 equal each file's chunk total (3+3, 2+2), so
                 // the pull must report complete.
                 ooo.Begin(7, new List<(string, long)> { ("a.bin", 6), ("b.bin", 4) });
-                var A0 = C(0, new byte[] { 1, 2, 3 }); var A1 = C(1, new byte[] { 10, 20 });
-                var A2 = C(0, new byte[] { 4, 5, 6 }); var A3 = C(1, new byte[] { 30, 40 });
+                var a1 = Transfer7Chunk(0, new byte[] { 1, 2, 3 }); var b1 = Transfer7Chunk(1, new byte[] { 10, 20 });
+                var a2 = Transfer7Chunk(0, new byte[] { 4, 5, 6 }); var b2 = Transfer7Chunk(1, new byte[] { 30, 40 });
                 // Expected result: a.bin == 1..6, b.bin == 10,20,30,40.
-                ooo.Chunk(7, 0, A0, 9, A0.Length - 9);
-                ooo.Chunk(7, 1, A1, 9, A1.Length - 9);
+                ooo.Chunk(7, 0, a1, 9, a1.Length - 9);
+                ooo.Chunk(7, 1, b1, 9, b1.Length - 9);
                 // This second chunk for a.bin arrives after a chunk for b.bin; it must be appended
                 // to a.bin, not start it over.
-                ooo.Chunk(7, 0, A2, 9, A2.Length - 9);
-                ooo.Chunk(7, 1, A3, 9, A3.Length - 9);
+                ooo.Chunk(7, 0, a2, 9, a2.Length - 9);
+                ooo.Chunk(7, 1, b2, 9, b2.Length - 9);
                 var outs = ooo.End(7);
                 bool oooOk = outs != null && outs.Count == 2 && ooo.LastPullComplete;
                 if (oooOk)
@@ -243,9 +243,9 @@ internal static class CoreSelfTest
         {
             // Port 0 lets the OS choose a free port; the chosen one is read back from
             // LocalEndpoint.
-            var ep = new TcpListener(IPAddress.Loopback, 0);
-            ep.Start();
-            int port = ((IPEndPoint)ep.LocalEndpoint).Port;
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             var bsrc = Path.Combine(Path.GetTempPath(), "SynergyClone", "netsrc-" + Guid.NewGuid().ToString("N")[..8]);
             Directory.CreateDirectory(bsrc);
             // 5 × 1,048,576 + 77 = 5,242,957 bytes, more than twice the 2 MiB frame cap.
@@ -256,11 +256,11 @@ internal static class CoreSelfTest
 
             // The accept is started before Connect so the pending accept picks up this connection;
             // the listener is stopped once it has it.
-            var acceptTask = ep.AcceptTcpClientAsync();
+            var acceptTask = listener.AcceptTcpClientAsync();
             var clientTcp = new TcpClient();
             clientTcp.Connect(IPAddress.Loopback, port);
             var serverTcp = acceptTask.GetAwaiter().GetResult();
-            ep.Stop();
+            listener.Stop();
             var srvConn = new Conn(serverTcp, serverTcp.GetStream());
             var cliConn = new Conn(clientTcp, clientTcp.GetStream());
             bool netOk;
@@ -302,9 +302,9 @@ internal static class CoreSelfTest
                 { IsBackground = true };
                 rt.Start();
 
-                var sndX = new FrameSender(srvConn);
+                var sender = new FrameSender(srvConn);
                 var entries = FileStaging.Enumerate(new[] { bsrc }, TransferCap, out _);
-                FileSender.Send(sndX.NextTransferId(), entries, sndX.SendFileFrame);
+                FileSender.Send(sender.NextTransferId(), entries, sender.SendFileFrame);
 
                 // Wait at most 15 seconds. staged is written on the reader thread and only read
                 // here after Join returns true.
@@ -315,7 +315,7 @@ internal static class CoreSelfTest
                     netOk = File.Exists(p1) && File.ReadAllBytes(p1).AsSpan().SequenceEqual(blob);
                     try { Directory.Delete(Path.GetDirectoryName(staged[0])!, true); } catch { }
                 }
-                sndX.Dispose();
+                sender.Dispose();
                 // Disposing both ends closes the sockets, so a reader still blocked in ReadFrame
                 // throws and exits.
                 srvConn.Dispose(); cliConn.Dispose();
@@ -326,17 +326,17 @@ internal static class CoreSelfTest
 
         // (f) authentication proofs: a correct key proof verifies; a wrong key fails
         {
-            var sn = new byte[] { 1, 2, 3, 4 };
-            var cn = new byte[] { 9, 9, 9, 9 };
+            var cert = new byte[] { 1, 2, 3, 4 };
+            var otherCert = new byte[] { 9, 9, 9, 9 };
             var nonce = Tls.Nonce();
-            var proof = Tls.ClientProof("secret", sn, nonce);
-            // Each failing case changes exactly one input: the key, the certificate bytes (sn
-            // against cn) or the proof direction.
+            var proof = Tls.ClientProof("secret", cert, nonce);
+            // Each failing case changes exactly one input: the key, the certificate bytes (cert
+            // against otherCert) or the proof direction.
             Check("key proof: matches with same key+cert, rejects wrong key / cert / direction",
-                Tls.Verify(Tls.ClientProof("secret", sn, nonce), proof)
-                && !Tls.Verify(Tls.ClientProof("other", sn, nonce), proof)
-                && !Tls.Verify(Tls.ClientProof("secret", cn, nonce), proof)
-                && !Tls.Verify(Tls.ServerProof("secret", sn, nonce), proof)); // direction separated
+                Tls.Verify(Tls.ClientProof("secret", cert, nonce), proof)
+                && !Tls.Verify(Tls.ClientProof("other", cert, nonce), proof)
+                && !Tls.Verify(Tls.ClientProof("secret", otherCert, nonce), proof)
+                && !Tls.Verify(Tls.ServerProof("secret", cert, nonce), proof)); // direction separated
         }
 
         // (g) empty clipboard item
@@ -380,8 +380,8 @@ internal static class CoreSelfTest
         // (j) capability-negotiated message formats round-trip
         {
             var nonce = Tls.Nonce();
-            var pg = new byte[32];
-            var hello = Msgs.Hello("name", nonce, pg, -10, -20, 1920, 1080, 0x1u);
+            var proof = new byte[32];
+            var hello = Msgs.Hello("name", nonce, proof, -10, -20, 1920, 1080, 0x1u);
             // The reader starts after the type byte and reads fields in write order; the negative
             // values check that signed fields survive.
             var hr = new MsgReader(hello);
@@ -391,7 +391,7 @@ internal static class CoreSelfTest
                 && hr.I32() == 1080 && hr.U32OrZero() == 0x1u
                 && hello[0] == (byte)MsgType.Hello);
 
-            var ack = Msgs.HelloAck("srv", pg, 0u);
+            var ack = Msgs.HelloAck("srv", proof, 0u);
             var ar = new MsgReader(ack);
             Check("HelloAck caps round-trip",
                 ar.Str() == "srv" && ar.BytesU16().Length == 32 && ar.U32OrZero() == 0u && ack[0] == (byte)MsgType.HelloAck);
@@ -417,5 +417,5 @@ internal static class CoreSelfTest
     private static bool Throws(Action a) { try { a(); return false; } catch { return true; } }
 
     // Builds one chunk frame for transfer 7 at the given index.
-    internal static byte[] C(int idx, byte[] d) => Msgs.FilesChunk(7, idx, d, d.Length);
+    internal static byte[] Transfer7Chunk(int idx, byte[] d) => Msgs.FilesChunk(7, idx, d, d.Length);
 }
