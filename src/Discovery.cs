@@ -159,10 +159,10 @@ internal sealed class Discovery : IDisposable
         var from = new IPEndPoint(IPAddress.Any, 0);
         while (!_stop)
         {
-            byte[] data; IPEndPoint ep;
+            byte[] data;
             // Receive blocks. Dispose closes the socket, which makes it throw, and the _stop check
             // then ends the loop. Any other receive error just retries.
-            try { data = _udp!.Receive(ref from); ep = from; }
+            try { data = _udp!.Receive(ref from); }
             catch
             {
                 if (_stop) break;
@@ -176,13 +176,13 @@ internal sealed class Discovery : IDisposable
                 if (a.id == _id) continue;   // our own broadcast
                 // Sanitise announced fields: the role string is shown in the UI and drives the
                 // picker, so treat it (and name/port) as untrusted peer input.
-                var id = Clip(a.id, 32);
+                var id = Truncate(a.id, 32);
                 var role = a.role is "server" or "client" ? a.role : "?";
-                var name = Clip(string.IsNullOrWhiteSpace(a.name) ? "?" : a.name!, 64);
+                var name = Truncate(string.IsNullOrWhiteSpace(a.name) ? "?" : a.name!, 64);
                 // An out-of-range port is recorded as 0 instead of rejecting the peer.
                 var port = a.port is >= 0 and <= 65535 ? a.port : 0;
-                var kfp = Clip(a.kfp ?? "", 16); // "" from old-style announcements
-                var peer = new Peer(id, role, name, ep.Address.ToString(), port, kfp, DateTime.UtcNow);
+                var kfp = Truncate(a.kfp ?? "", 16); // "" from old-style announcements
+                var peer = new Peer(id, role, name, from.Address.ToString(), port, kfp, DateTime.UtcNow);
                 lock (_gate)
                 {
                     // The cap applies only to ids not yet known, so existing peers keep refreshing
@@ -244,5 +244,5 @@ internal sealed class Discovery : IDisposable
         try { _udp?.Close(); } catch { }
     }
 
-    private static string Clip(string s, int max) => s.Length <= max ? s : s[..max];
+    private static string Truncate(string s, int max) => s.Length <= max ? s : s[..max];
 }
