@@ -28,9 +28,7 @@ internal sealed class ClientApp
         _thresholdBytes = Math.Max(0, cfg.EagerFileThresholdMb) * 1024L * 1024L;
         if (!string.IsNullOrWhiteSpace(cfg.ServerAddress))
         {
-            (string h, int p) = cfg.ServerEndpoint();
-            _targetHost = h;
-            _targetPort = p;
+            (_targetHost, _targetPort) = cfg.ServerEndpoint();
         }
     }
 
@@ -197,8 +195,7 @@ internal sealed class ClientApp
                 // This loop never ends normally; only a read or dispatch exception leaves it.
                 for (;;)
                 {
-                    byte[] f = conn.ReadFrame();
-                    Dispatch(reassembler, fileRx, f);
+                    Dispatch(reassembler, fileRx, conn.ReadFrame());
                 }
             }
             catch (OperationCanceledException) { break; }
@@ -244,7 +241,7 @@ internal sealed class ClientApp
         {
             case MsgType.Ping: _sender?.SendPriority(Msgs.Pong); break;     // the server is waiting on this
             case MsgType.MouseMove: _inj.MoveTo(r.I32(), r.I32()); break;
-            case MsgType.MouseButton: { byte b = r.U8(); bool down = r.Bool(); _inj.Button(b, down); break; }
+            case MsgType.MouseButton: _inj.Button(r.U8(), r.Bool()); break;
             case MsgType.MouseWheel: _inj.Wheel(r.I16(), r.I16()); break;
             case MsgType.Key:
                 {
@@ -354,8 +351,7 @@ internal sealed class ClientApp
                 }
                 break;
             case MsgType.FilesPull:
-                int pullId = r.I32();
-                ServePull(pullId);
+                ServePull(r.I32());
                 break;
             default: Log.Debug($"unexpected message 0x{f[0]:X2} from server"); break;
         }
